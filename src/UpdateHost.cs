@@ -114,8 +114,9 @@ internal sealed class UpdateHost : Form
             Process parent = null;
             try { parent = Process.GetProcessById(parentId); } catch(ArgumentException) {}
             // The app gets up to 60 seconds to exit before the update gives up, so the installer
-            // never runs while its files are in use.
-            if(parent!=null) using(parent) if(!await Task.Run(()=>parent.WaitForExit(60000))) throw new Exception("TypeShift is still open. Close it and try the update again.");
+            // never runs while its files are in use. HasExited is polled every 100 ms because
+            // Mono's WaitForExit returns false at once for a process that is not the helper's child.
+            if(parent!=null) using(parent) { for(int wait=0; wait<600 && !parent.HasExited; wait++) await Task.Delay(100); if(!parent.HasExited) throw new Exception("TypeShift is still open. Close it and try the update again."); }
         }
         State("verifying", "Verifying the downloaded update…");
         string hash = await Task.Run(() => Hash(Get("installer")));
