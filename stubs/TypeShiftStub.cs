@@ -31,7 +31,10 @@ static class TypeShiftStub
         var receipt = new System.Collections.Generic.Dictionary<string, object> {
             { "version", File.ReadAllText(Path.Combine(Path.GetDirectoryName(self), "version.txt")) }, { "nonce", nonce }
         };
-        File.WriteAllText(nonce + ".ready.json", new JavaScriptSerializer().Serialize(receipt));
+        // The helper reads the receipt as soon as it exists, so it is written aside and moved in
+        // whole, as the helper writes its own status file.
+        File.WriteAllText(nonce + ".ready.json.tmp", new JavaScriptSerializer().Serialize(receipt));
+        File.Move(nonce + ".ready.json.tmp", nonce + ".ready.json");
         int exit; int.TryParse(Environment.GetEnvironmentVariable("TYPESHIFT_APP_EXIT"), out exit);
         return exit;
     }
