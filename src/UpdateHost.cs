@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -16,7 +17,7 @@ internal sealed class UpdateHost : Form
     readonly Label detail = new Label();
     readonly ProgressBar progress = new ProgressBar();
     readonly Button recovery = new Button();
-    System.Collections.Generic.Dictionary<string, object> config;
+    Dictionary<string, object> config;
     string journal;
     string executable;
     string receipt;
@@ -31,7 +32,7 @@ internal sealed class UpdateHost : Form
     void State(string stage, string message)
     {
         title.Text = message;
-        var data = new System.Collections.Generic.Dictionary<string, object> {
+        var data = new Dictionary<string, object> {
             { "stage", stage }, { "version", Get("version") }, { "message", message },
             { "detail", detail.Text }, { "installerExit", installerExit }
         };
@@ -60,7 +61,7 @@ internal sealed class UpdateHost : Form
 
     public UpdateHost(string filename)
     {
-        config = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(filename));
+        config = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(filename));
         string parent = Path.GetFullPath(Path.GetDirectoryName(filename));
         updateDirectory = parent;
         Directory.SetCurrentDirectory(parent);
@@ -146,7 +147,7 @@ internal sealed class UpdateHost : Form
             for(int attempt=0; attempt<1200; attempt++) {
                 // The receipt only counts if both its version and its nonce match this request. A
                 // receipt left over from another run or version is ignored.
-                if(File.Exists(receipt)) { var data = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(receipt)); if(Convert.ToString(data["version"])==Get("version") && Convert.ToString(data["nonce"])==Get("nonce")) { opened=true; break; } }
+                if(File.Exists(receipt)) { var data = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(receipt)); if(Convert.ToString(data["version"])==Get("version") && Convert.ToString(data["nonce"])==Get("nonce")) { opened=true; break; } }
                 if(next.HasExited) break;
                 await Task.Delay(100);
             }

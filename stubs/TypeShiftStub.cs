@@ -2,6 +2,7 @@
 // (TypeShift.exe) and its setup (TypeShift-Setup-<version>.exe). The same build is copied under
 // both names; its file name tells which one it plays. It does only what the helper relies on.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Web.Script.Serialization;
@@ -28,7 +29,7 @@ static class TypeShiftStub
         string nonce = Array.Find(args, a => a.StartsWith("--update-receipt="));
         if(nonce==null) return 0;
         nonce = nonce.Substring("--update-receipt=".Length);
-        var receipt = new System.Collections.Generic.Dictionary<string, object> {
+        var receipt = new Dictionary<string, object> {
             { "version", File.ReadAllText(Path.Combine(Path.GetDirectoryName(self), "version.txt")) }, { "nonce", nonce }
         };
         // The helper reads the receipt as soon as it exists, so it is written aside and moved in
